@@ -1,0 +1,4 @@
+namespace WeiXinApi
+{
+    public delegate void AccessTokenCallback(string actid);
+}
