@@ -173,7 +173,7 @@ namespace WeiXinApiSSL3
         public string GetMultimedia(string ACCESS_TOKEN, string MEDIA_ID, string filepath)
         {
             string FullFileName = string.Empty;
-            string url = "";
+            string url = string.Format(config.URL_GetMultimedia, ACCESS_TOKEN, MEDIA_ID);
 
             System.Net.HttpWebRequest hwr = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
             hwr.Method = "GET";
@@ -537,7 +537,7 @@ namespace WeiXinApiSSL3
         public string ChangeVideoMedioID(string token, string video)
         {
 
-            string url = "";
+            string url = string.Format(config.URL_UploadVideo, token);
             string postdata = video;
             return PostToWeiXin(url, postdata);
         }
@@ -578,7 +578,7 @@ namespace WeiXinApiSSL3
         /// <returns></returns>
         public string DeleteSendAll(string token, string msgid)
         {
-            string requestUrl = "";
+            string requestUrl = string.Format(config.URL_DeleteSendAll, token);
             string para = msgid;
             return PostToWeiXin(requestUrl, para);
         }
@@ -599,8 +599,8 @@ namespace WeiXinApiSSL3
 
         public string GetChatLog(string token, string inputjson)
         {
-
-            return "";
+            string url = string.Format(config.URL_GetChatLog, token);
+            return PostToWeiXin(url, inputjson);
         }
     }
 }
