@@ -17,7 +17,7 @@ namespace WeiXinApi
 
         private string GetJson(string url)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
 
 
             WebClient wc = new WebClient();
@@ -28,7 +28,7 @@ namespace WeiXinApi
         }
         private T GetJson<T>(string url)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
 
             WebClient wc = new WebClient();
             wc.Credentials = CredentialCache.DefaultCredentials;

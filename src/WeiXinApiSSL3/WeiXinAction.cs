@@ -18,7 +18,7 @@ namespace WeiXinApiSSL3
 
         private string GetJson(string url)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
 
 
             WebClient wc = new WebClient();
@@ -29,7 +29,7 @@ namespace WeiXinApiSSL3
         }
         private T GetJson<T>(string url)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
 
             WebClient wc = new WebClient();
             wc.Credentials = CredentialCache.DefaultCredentials;

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json.Nodes;
 using System.Web;
 using WeiXinApi.ReturnsObjects;
@@ -155,6 +156,7 @@ namespace WeiXinApi.Tests
         {
             Assert.Equal(0, Errcode(action.MenuGreate(token, "{\"button\":[{\"type\":\"click\",\"name\":\"Today\",\"key\":\"V1001_TODAY\"}]}")));
             Assert.Equal("V1001_TODAY", (string)J(action.MenuGet(token))["menu"]["button"][0]["key"]);
+            Assert.Equal(SecurityProtocolType.SystemDefault, ServicePointManager.SecurityProtocol);
             Assert.Equal(0, Errcode(action.MenuDelete(token)));
             Assert.Equal(46003, Errcode(action.MenuGet(token)));
         }
@@ -198,6 +200,7 @@ namespace WeiXinApi.Tests
             string openid = FirstFollower();
             OAuth_Token oauth = new WeiXinApiSSL3.WeiXinAction().GetTokenByWap(WapUrl, server.AppId, server.Secret, SignInCode(openid));
             Assert.Equal(openid, oauth.openid);
+            Assert.Equal(SecurityProtocolType.SystemDefault, ServicePointManager.SecurityProtocol);
             Assert.False(string.IsNullOrEmpty(oauth.access_token));
         }
 
