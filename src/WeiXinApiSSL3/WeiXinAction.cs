@@ -462,7 +462,7 @@ namespace WeiXinApiSSL3
         /// 获取临时二维码的ticket
         /// </summary>
         /// <param name="token"></param>
-        /// <param name="islimit"></param>
+        /// <param name="islimit">true：临时二维码（1800秒）；false：永久二维码</param>
         /// <param name="sceneid"></param>
         /// <returns></returns>
         public Ticket GetTicket(string token, bool islimit, string sceneid)
@@ -471,7 +471,7 @@ namespace WeiXinApiSSL3
             string postdata = "";
             if (islimit)
             {
-                postdata = "{\"expire_seconds\": 1800,\"action_name\": \"QR_LIMIT_SCENE\", \"action_info\": {\"scene\": {\"scene_id\": " + sceneid + "}}}";
+                postdata = "{\"expire_seconds\": 1800,\"action_name\": \"QR_SCENE\", \"action_info\": {\"scene\": {\"scene_id\": " + sceneid + "}}}";
             }
             else
                 postdata = "{\"action_name\":\"QR_LIMIT_SCENE\", \"action_info\": {\"scene\": {\"scene_id\": " + sceneid + "}}}";

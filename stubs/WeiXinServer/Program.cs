@@ -145,7 +145,7 @@ app.MapPost("/cgi-bin/qrcode/create", async Task<object> (HttpRequest r) =>
     string ticket = NewId();
     tickets[ticket] = (Int(body["action_info"]["scene"]["scene_id"]), "http://weixin.qq.com/q/" + ticket);
     var reply = new JsonObject { ["ticket"] = ticket, ["url"] = tickets[ticket].url };
-    if (body["expire_seconds"] != null) reply["expire_seconds"] = Int(body["expire_seconds"]);
+    if ((string)body["action_name"] == "QR_SCENE") reply["expire_seconds"] = Int(body["expire_seconds"]);  // a temporary code
     return reply;
 });
 

@@ -149,6 +149,8 @@ namespace WeiXinApi.Tests
             Assert.False(string.IsNullOrEmpty(ticket.ticket));
             Assert.Equal(1800, ticket.expire_seconds);
             Assert.Contains("PNG", action.GreateD2Image(token, false, "8"));
+            var ssl3 = new WeiXinApiSSL3.WeiXinAction();
+            Assert.Equal(1800, ssl3.GetTicket(token, true, "9").expire_seconds);
         }
 
         [Fact]
