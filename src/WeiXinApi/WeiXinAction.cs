@@ -445,13 +445,13 @@ namespace WeiXinApi
         /// <param name="token"></param>
         /// <param name="islimit"></param>
         /// <param name="sceneid"></param>
-        /// <returns></returns>
+        /// <returns>二维码图片（PNG）的Base64字符串</returns>
         public string GreateD2Image(string token, bool islimit, string sceneid)
         {
             //获取ticket
             string ticket = GetTicket(token, islimit, sceneid).ticket;
 
-            return GetJson(string.Format(config.URL_GetD2Image, ticket));
+            return Convert.ToBase64String(new WebClient().DownloadData(string.Format(config.URL_GetD2Image, ticket)));
         }
         /// <summary>
         /// 自定义菜单

@@ -148,9 +148,10 @@ namespace WeiXinApi.Tests
             Ticket ticket = action.GetTicket(token, true, "7");
             Assert.False(string.IsNullOrEmpty(ticket.ticket));
             Assert.Equal(1800, ticket.expire_seconds);
-            Assert.Contains("PNG", action.GreateD2Image(token, false, "8"));
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Convert.FromBase64String(action.GreateD2Image(token, false, "8")).Take(4));
             var ssl3 = new WeiXinApiSSL3.WeiXinAction();
             Assert.Equal(1800, ssl3.GetTicket(token, true, "9").expire_seconds);
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Convert.FromBase64String(ssl3.GreateD2Image(token, false, "8")).Take(4));
         }
 
         [Fact]
