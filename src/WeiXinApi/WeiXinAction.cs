@@ -59,9 +59,9 @@ namespace WeiXinApi
                 byte[] responseArray = myWebClient.UploadFile(url, "POST", filepath);
                 ret = System.Text.Encoding.UTF8.GetString(responseArray, 0, responseArray.Length);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ret = ex.Message;
+                throw;
             }
             return ret;
 
@@ -175,9 +175,9 @@ namespace WeiXinApi
                 {
                     webclient.DownloadFile(FullFileName, filepath);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    filepath = ex.ToString();
+                    throw;
                 }
 
             }
@@ -242,10 +242,14 @@ namespace WeiXinApi
                 string content = sr.ReadToEnd();
                 return content;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string err = ex.Message;
-                return string.Empty;
+                throw;
+            }
+            finally
+            {
+                if (sr != null) sr.Close();
+                if (response != null) response.Close();
             }
         }
 
@@ -342,9 +346,9 @@ namespace WeiXinApi
                     if (streamReader != null) streamReader.Dispose();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                throw;
             }
             finally
             {

@@ -70,13 +70,13 @@ namespace WeiXinApiSSL3
                 }
                 ret = System.Text.Encoding.UTF8.GetString(responseArray, 0, responseArray.Length);
             }
-            catch (WebException webex)
+            catch (WebException)
             {
-                ret = webex.Status.ToString();
+                throw;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ret = ex.Message;
+                throw;
             }
             return ret;
 
@@ -190,9 +190,9 @@ namespace WeiXinApiSSL3
                 {
                     webclient.DownloadFile(FullFileName, filepath);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    filepath = ex.ToString();
+                    throw;
                 }
 
             }
@@ -267,10 +267,14 @@ namespace WeiXinApiSSL3
                 string content = sr.ReadToEnd();
                 return content;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string err = ex.Message;
-                return string.Empty;
+                throw;
+            }
+            finally
+            {
+                if (sr != null) sr.Close();
+                if (response != null) response.Close();
             }
         }
 
@@ -367,9 +371,9 @@ namespace WeiXinApiSSL3
                     if (streamReader != null) streamReader.Dispose();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                throw;
             }
             finally
             {

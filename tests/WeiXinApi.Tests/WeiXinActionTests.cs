@@ -82,9 +82,7 @@ namespace WeiXinApi.Tests
                 Assert.Equal(back, action.GetMultimedia(token, (string)J(reply)["media_id"], back));
                 Assert.Equal(bytes, File.ReadAllBytes(back));
             }
-            string missing = action.UploadMultimedia(token, "image", Path.Combine(dir, "missing.png"));
-            Assert.NotEmpty(missing);
-            Assert.DoesNotContain("media_id", missing);
+            Assert.Throws<WebException>(() => action.UploadMultimedia(token, "image", Path.Combine(dir, "missing.png")));
         }
 
         [Fact]
@@ -149,6 +147,7 @@ namespace WeiXinApi.Tests
             Assert.False(string.IsNullOrEmpty(ticket.ticket));
             Assert.Equal(1800, ticket.expire_seconds);
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Convert.FromBase64String(action.GreateD2Image(token, false, "8")).Take(4));
+            Assert.Throws<WebException>(() => action.PostToWeiXin(server.Host + "/none", "{}"));
             var ssl3 = new WeiXinApiSSL3.WeiXinAction();
             Assert.Equal(1800, ssl3.GetTicket(token, true, "9").expire_seconds);
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Convert.FromBase64String(ssl3.GreateD2Image(token, false, "8")).Take(4));
