@@ -79,8 +79,8 @@ namespace WeiXinApi
         public string UploadFile(string ACCESS_TOKEN, string type, string filename, string contenttype)
         {
             string url = string.Format(config.URL_UploadFile, ACCESS_TOKEN, type);
-            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-            BinaryReader r = new BinaryReader(fs);
+            using FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
+            using BinaryReader r = new BinaryReader(fs);
             byte[] fileContents = r.ReadBytes(Convert.ToInt32(fs.Length));
 
             string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
@@ -104,7 +104,7 @@ namespace WeiXinApi
             // 写入POST数据 
             long length = postHeaderBytes.Length + fs.Length + boundaryBytes.Length;
             webrequest.ContentLength = length;
-            Stream requestStream = webrequest.GetRequestStream();
+            using Stream requestStream = webrequest.GetRequestStream();
             requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
             requestStream.Write(fileContents, 0, fileContents.Length);
             requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
