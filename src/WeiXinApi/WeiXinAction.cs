@@ -384,7 +384,7 @@ namespace WeiXinApi
         public string UserGreateGroup(string token, string groupname)
         {
             string url = string.Format(config.URL_User_GroupCreate, token);
-            string postdata = "{\"group\":{\"name\":\"" + groupname + "\"}}";
+            string postdata = "{\"group\":{\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(groupname) + "\"}}";
             return PostToWeiXin(url, postdata);
         }
 
@@ -400,7 +400,7 @@ namespace WeiXinApi
         public string UserUpdateGroup(string token, string groupid, string groupname)
         {
             string url = string.Format(config.URL_User_GroupUpdate, token);
-            string postdata = "{\"group\":{\"id\":" + groupid + ",\"name\":\"" + groupname + "\"}}";
+            string postdata = "{\"group\":{\"id\":" + groupid + ",\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(groupname) + "\"}}";
             return PostToWeiXin(url, postdata);
         }
 

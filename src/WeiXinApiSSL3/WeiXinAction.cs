@@ -409,7 +409,7 @@ namespace WeiXinApiSSL3
         public string UserGreateGroup(string token, string groupname)
         {
             string url = string.Format(config.URL_User_GroupCreate, token);
-            string postdata = "{\"group\":{\"name\":\"" + groupname + "\"}}";
+            string postdata = "{\"group\":{\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(groupname) + "\"}}";
             return PostToWeiXin(url, postdata);
         }
 
@@ -425,7 +425,7 @@ namespace WeiXinApiSSL3
         public string UserUpdateGroup(string token, string groupid, string groupname)
         {
             string url = string.Format(config.URL_User_GroupUpdate, token);
-            string postdata = "{\"group\":{\"id\":" + groupid + ",\"name\":\"" + groupname + "\"}}";
+            string postdata = "{\"group\":{\"id\":" + groupid + ",\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(groupname) + "\"}}";
             return PostToWeiXin(url, postdata);
         }
 
