@@ -142,8 +142,7 @@ namespace WeiXinApi
         public string UploadArticle(string token, string articlejson)
         {
             string url = string.Format(config.URL_UploadArticle, token);
-            string data = articlejson;
-            return PostToWeiXin(url, data);
+            return PostToWeiXin(url, articlejson);
         }
 
 
@@ -465,8 +464,7 @@ namespace WeiXinApi
         public string MenuGreate(string token, string menujson)
         {
             string url = string.Format(config.URL_Menu_Greate, token);
-            string postdata = menujson;
-            return PostToWeiXin(url, postdata);
+            return PostToWeiXin(url, menujson);
         }
 
         /// <summary>
@@ -500,8 +498,7 @@ namespace WeiXinApi
         {
 
             string url = string.Format(config.URL_UploadVideo, token);
-            string postdata = video;
-            return PostToWeiXin(url, postdata);
+            return PostToWeiXin(url, video);
         }
 
         /// <summary>
@@ -513,8 +510,7 @@ namespace WeiXinApi
         public string SendAllByGroup(string token, string articlejson)
         {
             string requestUrl = string.Format(config.URL_SendAllByGroup, token);
-            string para = articlejson;
-            return PostToWeiXin(requestUrl, para);
+            return PostToWeiXin(requestUrl, articlejson);
         }
 
 
@@ -527,8 +523,7 @@ namespace WeiXinApi
         public string SendAllByOpenid(string token, string articlejson)
         {
             string requestUrl = string.Format(config.URL_SendAllByOpenid, token);
-            string para = articlejson;
-            return PostToWeiXin(requestUrl, para);
+            return PostToWeiXin(requestUrl, articlejson);
         }
 
 
@@ -541,8 +536,7 @@ namespace WeiXinApi
         public string DeleteSendAll(string token, string msgid)
         {
             string requestUrl = string.Format(config.URL_DeleteSendAll, token);
-            string para = msgid;
-            return PostToWeiXin(requestUrl, para);
+            return PostToWeiXin(requestUrl, msgid);
         }
 
 

@@ -157,8 +157,7 @@ namespace WeiXinApiSSL3
         public string UploadArticle(string token, string articlejson)
         {
             string url = string.Format(config.URL_UploadArticle, token);
-            string data = articlejson;
-            return PostToWeiXin(url, data);
+            return PostToWeiXin(url, articlejson);
         }
 
 
@@ -446,8 +445,7 @@ namespace WeiXinApiSSL3
 
         public OAuth_Token GetTokenByWap(string wapurl, string appid, string secretid, string code)
         {
-           OAuth_Token Token= GetJson<OAuth_Token>(string.Format(wapurl, appid, secretid, code));
-           return Token;
+            return GetJson<OAuth_Token>(string.Format(wapurl, appid, secretid, code));
         }
 
         public string GetOpenIDByWap(string wapurl, string appid, string secretid, string code)
@@ -507,8 +505,7 @@ namespace WeiXinApiSSL3
         public string MenuGreate(string token, string menujson)
         {
             string url = string.Format(config.URL_Menu_Greate, token);
-            string postdata = menujson;
-            return PostToWeiXin(url, postdata);
+            return PostToWeiXin(url, menujson);
         }
 
         /// <summary>
@@ -542,8 +539,7 @@ namespace WeiXinApiSSL3
         {
 
             string url = string.Format(config.URL_UploadVideo, token);
-            string postdata = video;
-            return PostToWeiXin(url, postdata);
+            return PostToWeiXin(url, video);
         }
 
         /// <summary>
@@ -555,8 +551,7 @@ namespace WeiXinApiSSL3
         public string SendAllByGroup(string token, string articlejson)
         {
             string requestUrl = string.Format(config.URL_SendAllByGroup, token);
-            string para = articlejson;
-            return PostToWeiXin(requestUrl, para);
+            return PostToWeiXin(requestUrl, articlejson);
         }
 
 
@@ -569,8 +564,7 @@ namespace WeiXinApiSSL3
         public string SendAllByOpenid(string token, string articlejson)
         {
             string requestUrl = string.Format(config.URL_SendAllByOpenid, token);
-            string para = articlejson;
-            return PostToWeiXin(requestUrl, para);
+            return PostToWeiXin(requestUrl, articlejson);
         }
 
 
@@ -583,8 +577,7 @@ namespace WeiXinApiSSL3
         public string DeleteSendAll(string token, string msgid)
         {
             string requestUrl = string.Format(config.URL_DeleteSendAll, token);
-            string para = msgid;
-            return PostToWeiXin(requestUrl, para);
+            return PostToWeiXin(requestUrl, msgid);
         }
 
 
