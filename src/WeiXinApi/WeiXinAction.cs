@@ -164,10 +164,7 @@ namespace WeiXinApi
 
             using (WebResponse wr = hwr.GetResponse())
             {
-                System.Net.HttpWebResponse hwrs = (HttpWebResponse)wr;
-                string T = hwrs.ContentType;
-
-                FullFileName = hwrs.ResponseUri.ToString();
+                FullFileName = wr.ResponseUri.ToString();
 
                 WebClient webclient = new WebClient();
                 try
@@ -284,9 +281,8 @@ namespace WeiXinApi
                 string content = sr.ReadToEnd();
                 return content;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string err = ex.Message;
                 return string.Empty;
             }
 

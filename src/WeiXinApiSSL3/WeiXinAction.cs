@@ -179,10 +179,7 @@ namespace WeiXinApiSSL3
 
             using (WebResponse wr = hwr.GetResponse())
             {
-                System.Net.HttpWebResponse hwrs = (HttpWebResponse)wr;
-                string T = hwrs.ContentType;
-
-                FullFileName = hwrs.ResponseUri.ToString();
+                FullFileName = wr.ResponseUri.ToString();
 
                 WebClient webclient = new WebClient();
                 try
@@ -309,9 +306,8 @@ namespace WeiXinApiSSL3
                 string content = sr.ReadToEnd();
                 return content;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string err = ex.Message;
                 return string.Empty;
             }
 
