@@ -54,15 +54,8 @@ namespace WeiXinApi
 
             System.Net.WebClient myWebClient = new System.Net.WebClient();
             myWebClient.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            try
-            {
-                byte[] responseArray = myWebClient.UploadFile(url, "POST", filepath);
-                ret = System.Text.Encoding.UTF8.GetString(responseArray, 0, responseArray.Length);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            byte[] responseArray = myWebClient.UploadFile(url, "POST", filepath);
+            ret = System.Text.Encoding.UTF8.GetString(responseArray, 0, responseArray.Length);
             return ret;
 
         }
@@ -167,14 +160,7 @@ namespace WeiXinApi
                 FullFileName = wr.ResponseUri.ToString();
 
                 WebClient webclient = new WebClient();
-                try
-                {
-                    webclient.DownloadFile(FullFileName, filepath);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                webclient.DownloadFile(FullFileName, filepath);
 
             }
             return filepath;
@@ -237,10 +223,6 @@ namespace WeiXinApi
                 //返回结果网页（html）代码
                 string content = sr.ReadToEnd();
                 return content;
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -340,10 +322,6 @@ namespace WeiXinApi
                 {
                     if (streamReader != null) streamReader.Dispose();
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {

@@ -56,28 +56,17 @@ namespace WeiXinApiSSL3
             System.Net.WebClient myWebClient = new System.Net.WebClient();
             myWebClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
             myWebClient.Credentials = System.Net.CredentialCache.DefaultCredentials;
-            try
+            byte[] responseArray = null;
+            if (filepath.StartsWith("http://") || filepath.StartsWith("https://"))
             {
-                byte[] responseArray = null;
-                if (filepath.StartsWith("http://") || filepath.StartsWith("https://"))
-                {
-                    myWebClient.DownloadFile(filepath, tmppath);
-                    responseArray = myWebClient.UploadFile(url, "POST", tmppath);
-                }
-                else
-                {
-                    responseArray = myWebClient.UploadFile(url, "POST", filepath);
-                }
-                ret = System.Text.Encoding.UTF8.GetString(responseArray, 0, responseArray.Length);
+                myWebClient.DownloadFile(filepath, tmppath);
+                responseArray = myWebClient.UploadFile(url, "POST", tmppath);
             }
-            catch (WebException)
+            else
             {
-                throw;
+                responseArray = myWebClient.UploadFile(url, "POST", filepath);
             }
-            catch (Exception)
-            {
-                throw;
-            }
+            ret = System.Text.Encoding.UTF8.GetString(responseArray, 0, responseArray.Length);
             return ret;
 
         }
@@ -182,14 +171,7 @@ namespace WeiXinApiSSL3
                 FullFileName = wr.ResponseUri.ToString();
 
                 WebClient webclient = new WebClient();
-                try
-                {
-                    webclient.DownloadFile(FullFileName, filepath);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                webclient.DownloadFile(FullFileName, filepath);
 
             }
             return filepath;
@@ -262,10 +244,6 @@ namespace WeiXinApiSSL3
                 //返回结果网页（html）代码
                 string content = sr.ReadToEnd();
                 return content;
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -365,10 +343,6 @@ namespace WeiXinApiSSL3
                 {
                     if (streamReader != null) streamReader.Dispose();
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
